@@ -17,6 +17,11 @@ namespace BridaDor.Demo
         private const string VoicesFileName = "RvVoices.json";
         private const string SampleTextsFolder = "SampleTexts";
 
+        private void Awake()
+        {
+            Characters = LoadCharacterData();
+        }
+
         /// <summary>
         /// This is static, so it can be called without a scene instance. Every path returns a new
         /// list, and the caller owns it.
