@@ -83,23 +83,17 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
     }
 
+    /// <summary>Nothing is drawn here, so pixels are not kept.</summary>
     public class Texture2D : Texture
     {
-        private Color32[] _pixels;
-
         public Texture2D(int width, int height)
         {
-            this.width = width;
-            this.height = height;
         }
 
         public void SetPixels32(Color32[] colors)
         {
-            _pixels = colors;
         }
 
         public void Apply()
@@ -126,26 +120,26 @@ namespace UnityEngine.Networking
             InProgress,
             Success,
             ConnectionError,
-            ProtocolError,
             DataProcessingError
         }
 
         private readonly AudioType _audioType;
         internal AudioClip Clip;
 
+        private readonly string _url;
+
         internal UnityWebRequest(string url, AudioType audioType)
         {
-            this.url = url;
+            _url = url;
             _audioType = audioType;
         }
 
-        public string url { get; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            string path = url.StartsWith("file://") ? url.Substring("file://".Length) : url;
+            string path = _url.StartsWith("file://") ? _url.Substring("file://".Length) : _url;
             try
             {
                 Clip = AudioClip.Load(path, _audioType);

@@ -10,10 +10,8 @@ namespace UnityEngine
     public enum LogType
     {
         Error,
-        Assert,
         Warning,
-        Log,
-        Exception
+        Log
     }
 
     public static class Debug
@@ -222,15 +220,12 @@ namespace UnityEngine
 
     public enum TextAnchor
     {
-        UpperLeft,
         MiddleCenter
     }
 
     public enum ScaleMode
     {
-        StretchToFill,
-        ScaleAndCrop,
-        ScaleToFit
+        ScaleAndCrop
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -14,7 +14,7 @@ namespace UnityEngine
     public static class Host
     {
         /// <summary>Seconds of game time, and of audio playback, that one frame stands for.</summary>
-        public static float FrameTime = 0.02f;
+        public const float FrameTime = 0.02f;
         public static float Time { get; private set; }
 
         internal static readonly List<MonoBehaviour> PendingStart = new List<MonoBehaviour>();

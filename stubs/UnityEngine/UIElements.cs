@@ -21,22 +21,20 @@ namespace UnityEngine.UIElements
 
     public class ChangeEvent<T> : EventBase
     {
-        public ChangeEvent(T previousValue, T newValue)
+        public ChangeEvent(T newValue)
         {
-            this.previousValue = previousValue;
             this.newValue = newValue;
         }
 
-        public T previousValue { get; }
         public T newValue { get; }
     }
 
-    public enum SelectionType { None, Single, Multiple }
-    public enum AlternatingRowBackground { None, ContentOnly, All }
-    public enum CollectionVirtualizationMethod { FixedHeight, DynamicHeight }
+    public enum SelectionType { None }
+    public enum AlternatingRowBackground { None }
+    public enum CollectionVirtualizationMethod { FixedHeight }
     public enum FlexDirection { Column, Row }
     public enum DisplayStyle { Flex, None }
-    public enum Visibility { Visible, Hidden }
+    public enum Visibility { Visible }
     public enum WhiteSpace { Normal, NoWrap }
     public enum Overflow { Visible, Hidden }
     public enum TextOverflow { Clip, Ellipsis }
@@ -257,9 +255,8 @@ namespace UnityEngine.UIElements
             set
             {
                 if (_value == value) return;
-                string previous = _value;
                 _value = value;
-                Send(new ChangeEvent<string>(previous, value));
+                Send(new ChangeEvent<string>(value));
             }
         }
 

@@ -50,6 +50,7 @@ namespace BridaDor.Tests
         /// <summary>Starts the stand-in service on a free loopback port and points BridaDorConfig at it.</summary>
         protected void StartService(string secret = null)
         {
+            _service?.Dispose();
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -96,6 +97,7 @@ namespace BridaDor.Tests
             Host.Reset();
             Application.logMessageReceived -= OnLog;
             _service?.Dispose();
+            Directory.Delete(Path.GetDirectoryName(AssetsPath), true);
         }
     }
 }

@@ -24,6 +24,29 @@ namespace BridaDor.Tests
             Assert.Contains("\"rv.en-GB.male.rowan\"", json);
         }
 
+        private sealed class CatalogueOnlyEngine : IVoiceEngine
+        {
+            public Task<string> ListVoicesJsonAsync(int timeoutMs = 30000, CancellationToken ct = default) => Task.FromResult("[]");
+
+            public Task SynthesizeAsync(string text, string voice, string outputPath, string rate = "+0%", string pitch = "+0Hz",
+                                        string style = null, int timeoutMs = 120000, CancellationToken ct = default) => Task.CompletedTask;
+        }
+
+        [Fact]
+        public async Task AnAssignedEngineIsUsedInsteadOfTheHttpClient()
+        {
+            BridaDorEngine.Instance = new CatalogueOnlyEngine();
+            try
+            {
+                Assert.Equal("[]", await BridaDorAdapter.ListVoicesJsonAsync());
+                Assert.Equal("", ServiceLog.ToString());
+            }
+            finally
+            {
+                BridaDorEngine.Instance = null;
+            }
+        }
+
         [Fact]
         public async Task SynthesizesMp3WithRateAndPitchReachingEspeak()
         {
@@ -76,7 +99,6 @@ namespace BridaDor.Tests
         [Fact]
         public async Task WithASigningSecret_TheSameSecretIsAcceptedAndAnotherRefused()
         {
-            Dispose();
             StartService("shared-secret");
             string path = Path.Combine(AssetsPath, "signed.mp3");
 
