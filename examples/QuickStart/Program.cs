@@ -3,6 +3,7 @@
 // each card's name; with --play N it clicks card N's Play Sample and runs frames until the sound ends.
 //   dotnet run --project examples/QuickStart -- DemoScene|DesktopDemoScene [--base-url URL --token T] [--play N]
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using BridaDor;
 using BridaDor.Demo;
@@ -45,12 +46,10 @@ else
 }
 
 var root = screen.GetComponent<UIDocument>().rootVisualElement;
-var cards = root.Query<VisualElement>(className: "character-card").Where(c => c.style.display != DisplayStyle.None).ToList();
-Host.RunUntil(() =>
-{
-    cards = root.Query<VisualElement>(className: "character-card").Where(c => c.style.display != DisplayStyle.None).ToList();
-    return cards.Count > 0 && Host.Time >= 0.5f;
-}, 30000);
+List<VisualElement> VisibleCards() =>
+    root.Query<VisualElement>(className: "character-card").Where(c => c.style.display != DisplayStyle.None).ToList();
+Host.RunUntil(() => VisibleCards().Count > 0 && Host.Time >= 0.5f, 30000);
+var cards = VisibleCards();
 for (int i = 0; i < cards.Count; i++)
 {
     Console.WriteLine($"card {i + 1}: {cards[i].Q<Label>().text}");

@@ -40,14 +40,13 @@ namespace BridaDorServer
             public List<Voice> voices { get; set; }
         }
 
+        /// <summary>style and queue are accepted and not used.</summary>
         private sealed class SynthesizeRequest
         {
             public string text { get; set; }
             public string voice { get; set; }
             public string rate { get; set; }
             public string pitch { get; set; }
-            public string style { get; set; }
-            public string queue { get; set; }
         }
 
         /// <param name="secret">When set, POST /synthesize needs X-BridaDor-Signature.</param>

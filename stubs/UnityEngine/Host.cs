@@ -25,7 +25,7 @@ namespace UnityEngine
         private static int _frame;
 
         /// <summary>Makes awaits on this thread come back to the frame loop, as on Unity's main thread.</summary>
-        public static void Install()
+        internal static void Install()
         {
             if (SynchronizationContext.Current != Context)
             {
@@ -114,7 +114,6 @@ namespace UnityEngine
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, System.Collections.IEnumerator routine)
         {
-            Install();
             var coroutine = new Coroutine(owner, routine, _frame);
             if (coroutine.Step())
             {
@@ -129,7 +128,7 @@ namespace UnityEngine
             Scheduled.Add(item);
         }
 
-        private static List<T> Components<T>()
+        internal static List<T> Components<T>()
         {
             return GameObject.Scene.SelectMany(go => go.Components).OfType<T>().ToList();
         }

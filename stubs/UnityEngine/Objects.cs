@@ -14,7 +14,7 @@ namespace UnityEngine
 
         public static T FindFirstObjectByType<T>() where T : Object
         {
-            return GameObject.Scene.SelectMany(go => go.Components).OfType<T>().FirstOrDefault();
+            return Host.Components<T>().FirstOrDefault();
         }
 
         /// <summary>A GameObject gets OnDisable and OnDestroy on its components; assets have nothing to free here.</summary>
@@ -61,7 +61,6 @@ namespace UnityEngine
             Components.Add(component);
             if (component is MonoBehaviour behaviour)
             {
-                Host.Install();
                 behaviour.SendMessage("Awake");
                 behaviour.SendMessage("OnEnable");
                 Host.PendingStart.Add(behaviour);
