@@ -151,6 +151,7 @@ namespace BridaDor.Demo
             }
 
             // Accept either { "voices": [...] } or an array format [ {id:..}, ... ]
+            Exception firstError = null;
             try
             {
                 var wrapper = JsonUtility.FromJson<RvVoicesResponse>(json);
@@ -160,7 +161,7 @@ namespace BridaDor.Demo
                 if (wrapper?.voices != null && wrapper.voices.Count > 0)
                     return Dedup(wrapper.voices);
             }
-            catch { }
+            catch (Exception ex) { firstError = ex; }
 
             try
             {
@@ -172,7 +173,8 @@ namespace BridaDor.Demo
                 if (wrapper?.voices != null)
                     return Dedup(wrapper.voices);
             }
-            catch { }
+            // Neither form could be read: the file is malformed, which LoadCharacterData reports.
+            catch { if (firstError != null) throw firstError; }
 
             return new List<RvVoice>();
         }

@@ -111,7 +111,7 @@ namespace BridaDor.Demo
 
             // Created after the first RefreshList would be too late, since binding rows starts
             // avatar loads through this cache.
-            avatarCache = new AvatarCache(128);
+            avatarCache ??= new AvatarCache(128);
             EnsurePlaceholder();
 
             listView.makeItem = MakeRowItem;
@@ -218,10 +218,10 @@ namespace BridaDor.Demo
 
         private void Reflow()
         {
-            // contentRect already excludes the root padding set from the safe area, and Calculate
-            // subtracts that padding again.
+            // contentRect already excludes the root padding set from the safe area, so Calculate
+            // gets no padding to subtract again.
             var rb = root.contentRect;
-            layout.Calculate(rb.width, rb.height, safePadding);
+            layout.Calculate(rb.width, rb.height, default(SafeAreaUtility.Padding));
 
             listView.fixedItemHeight = layout.FixedItemHeight;
             // Rows are rebuilt because a new column count regroups the same filtered characters.
@@ -431,8 +431,10 @@ namespace BridaDor.Demo
         void OnDisable()
         {
             // Detaching the source unbinds the rows, which removes handlers and cancels pending
-            // avatar loads.
+            // avatar loads; OnEnable adds a new list and clear handler.
             listView.itemsSource = null;
+            listView.RemoveFromHierarchy();
+            clearButton.clicked -= ClearFilters;
             if (root != null)
             {
                 root.UnregisterCallback<GeometryChangedEvent>(OnGeometryChanged);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,36 +24,39 @@ namespace BridaDor
             CancellationToken ct)
         {
             // Map numeric values to RV placeholders
-            string ratePh  = string.Format("{0:+0.##;-0.##;+0}%", rate);   // e.g. "-15%"
+            string ratePh  = string.Format(CultureInfo.InvariantCulture, "{0:+0.##;-0.##;+0}%", rate);   // e.g. "-15%"
             // A custom numeric format with three sections (positive;negative;zero) forces an
             // explicit sign, so 6 gives "+6Hz", -15 gives "-15Hz" and 0 gives "+0Hz"; fractions
             // keep up to two decimals, e.g. 2.5 gives "+2.5Hz".
-            string pitchPh = string.Format("{0:+0.##;-0.##;+0}Hz", pitch); // e.g. "+6Hz"
+            string pitchPh = string.Format(CultureInfo.InvariantCulture, "{0:+0.##;-0.##;+0}Hz", pitch); // e.g. "+6Hz"
 
             // Temp output file
             string tempPath = Path.Combine(Path.GetTempPath(), $"rv_{Guid.NewGuid():N}.mp3");
 
-            // Call the static, canonical engine (no client instantiation)
-            await BridaDorEngine.SynthesizeAsync(
-                text: text,
-                rvVoiceId: voiceId,
-                outputPath: tempPath,
-                rate: ratePh,
-                pitch: pitchPh,
-                style: style,
-                timeoutMs: 120000,
-                ct: ct
-            );
+            try
+            {
+                // Call the static, canonical engine (no client instantiation)
+                await BridaDorEngine.SynthesizeAsync(
+                    text: text,
+                    rvVoiceId: voiceId,
+                    outputPath: tempPath,
+                    rate: ratePh,
+                    pitch: pitchPh,
+                    style: style,
+                    timeoutMs: 120000,
+                    ct: ct
+                );
 
-            // Load bytes
-            byte[] bytes = await File.ReadAllBytesAsync(tempPath, ct);
+                // Load bytes
+                byte[] bytes = await File.ReadAllBytesAsync(tempPath, ct);
 
-            // Best-effort cleanup
-            try { File.Delete(tempPath); } catch { /* ignore */ }
-
-            // If synthesis or the read throws, the delete is skipped and the temp file stays on
-            // disk.
-            return bytes;
+                return bytes;
+            }
+            finally
+            {
+                // Best-effort cleanup, also when synthesis or the read throws
+                try { File.Delete(tempPath); } catch { /* ignore */ }
+            }
         }
     }
 }

@@ -128,8 +128,12 @@ namespace BridaDor
                     _lastClip = null;
                 }
                 _lastClip = clip;
-                // Each call writes a new file and only the latest path is kept; earlier preview
-                // files are not deleted here.
+                // Each call writes a new file and only the latest path is kept; the previous
+                // preview file, whose clip was just destroyed, is deleted.
+                if (_lastPath != null)
+                {
+                    try { File.Delete(_lastPath); } catch { }
+                }
                 _lastPath = outPath;
 
                 var src = TargetSource;

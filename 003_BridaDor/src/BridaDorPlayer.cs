@@ -51,6 +51,12 @@ namespace BridaDor
             audioSource = GetComponent<AudioSource>();
         }
 
+        private void OnDisable()
+        {
+            // Deactivating the object stops the coroutine that would clear this.
+            isPlaying = false;
+        }
+
         private void Start()
         {
             if (!demoPlayedThisSession && ShouldUseDemoMode())

@@ -107,9 +107,14 @@ namespace UnityEngine
                 behaviour.SendMessage("OnDestroy");
                 PendingStart.Remove(behaviour);
                 Started.Remove(behaviour);
-                Coroutines.RemoveAll(c => c.Owner == behaviour);
+                StopCoroutines(behaviour);
             }
             GameObject.Scene.Remove(go);
+        }
+
+        internal static void StopCoroutines(MonoBehaviour owner)
+        {
+            Coroutines.RemoveAll(c => c.Owner == owner);
         }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, System.Collections.IEnumerator routine)

@@ -31,6 +31,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Scene = new List<GameObject>();
         internal readonly List<Component> Components = new List<Component>();
+        private bool _active = true;
 
         public GameObject(string name)
         {
@@ -71,6 +72,18 @@ namespace UnityEngine
         public T GetComponent<T>() where T : Component
         {
             return (T)GetComponent(typeof(T));
+        }
+
+        /// <summary>Deactivating sends OnDisable and stops the behaviours' coroutines; activating sends OnEnable.</summary>
+        public void SetActive(bool value)
+        {
+            if (_active == value) return;
+            _active = value;
+            foreach (var behaviour in Components.OfType<MonoBehaviour>())
+            {
+                behaviour.SendMessage(value ? "OnEnable" : "OnDisable");
+                if (!value) Host.StopCoroutines(behaviour);
+            }
         }
 
         public Component GetComponent(Type type)

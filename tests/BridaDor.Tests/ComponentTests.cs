@@ -36,6 +36,12 @@ namespace BridaDor.Tests
             Assert.Equal(player.ClipLength, player.CurrentTime);
             player.Seek(-3f);
             Assert.Equal(0f, player.CurrentTime);
+
+            player.PlayText("Cut short");
+            player.gameObject.SetActive(false);
+            player.gameObject.SetActive(true);
+            player.PlayText("Good night");
+            Assert.True(Host.RunUntil(() => _ended == 2));
         }
 
         [Fact]

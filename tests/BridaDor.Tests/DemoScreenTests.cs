@@ -94,7 +94,7 @@ namespace BridaDor.Tests
             Screen.safeArea = new Rect(500, 0, 780, 720);
             RunFor(0.3f);
             Assert.Equal(500f, _root.style.paddingLeft);
-            Assert.Equal(3, Rows());
+            Assert.Equal(1, Rows());
         }
 
         [Fact]
@@ -133,6 +133,10 @@ namespace BridaDor.Tests
 
             _root.Q<Button>("clearButton").Click();
             Assert.True(Host.RunUntil(() => Names().Length == 3));
+
+            Screen.safeArea = new Rect(500, 0, 780, 720);
+            RunFor(0.1f);
+            Assert.Equal(1, Rows());
         }
     }
 }

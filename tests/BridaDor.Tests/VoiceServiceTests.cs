@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -55,6 +56,18 @@ namespace BridaDor.Tests
             Assert.True(mp3.Length > 1000);
             Assert.True(mp3[0] == 0xFF && (mp3[1] & 0xE0) == 0xE0, "an MPEG frame header");
             Assert.Contains("espeak-ng -v en-us+f3 -s 149 -p 56", ServiceLog.ToString());
+
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                await BridaDorAPI.Synthesize("rv.en-US.female.eloria", "Hello there", 10.5f, -2.5f, null, null, CancellationToken.None);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Contains("espeak-ng -v en-us+f3 -s 193 -p 48", ServiceLog.ToString());
         }
 
         [Fact]

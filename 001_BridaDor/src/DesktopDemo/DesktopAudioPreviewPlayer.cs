@@ -87,6 +87,11 @@ namespace BridaDor.DesktopDemo
                     yield break;
                 }
                 AudioClip clip = DownloadHandlerAudioClip.GetContent(req);
+                // The clip it replaces was made by an earlier load and is freed here.
+                if (_source.clip != null)
+                {
+                    DestroyImmediate(_source.clip);
+                }
                 _source.clip = clip;
                 _source.Play();
             }

@@ -123,7 +123,7 @@ namespace BridaDor.DesktopDemo
 
             InitLanguagesAndDataAsync();
 
-            avatarCache = new AvatarCache(48);
+            avatarCache ??= new AvatarCache(48);
             EnsurePlaceholder();
 
             listView.makeItem = MakeRowItem;
@@ -251,6 +251,8 @@ namespace BridaDor.DesktopDemo
             try
             {
                 var loaded = await DesktopDemoDataLoader.LoadCharactersAsync(lang);
+                // A load for a language that has since been replaced leaves the newer one's data.
+                if (lang != currentLanguage) return;
                 // A null result counts as an empty dataset, so the notice shows "no voices" rather
                 // than loading.
                 allCharacters = loaded ?? new List<DemoSceneManager.CharacterData>();
@@ -370,9 +372,9 @@ namespace BridaDor.DesktopDemo
         private void RecalculateLayout()
         {
             // Uses the root's current content size, so the results depend on geometry that has
-            // already been laid out.
+            // already been laid out; it already excludes the safe-area padding.
             var r = root.contentRect;
-            layout.Calculate(r.width, r.height, safePadding);
+            layout.Calculate(r.width, r.height, default(SafeAreaUtility.Padding));
         }
 
         private void ScheduleReflow()
@@ -575,9 +577,15 @@ namespace BridaDor.DesktopDemo
         {
             if (listView != null)
             {
-                // Drops the data source so the list does not bind rows while disabled; OnEnable
-                // sets up the list again.
+                // Drops the data source so the list does not bind rows while disabled, and the
+                // list, since OnEnable sets up a new one.
                 listView.itemsSource = null;
+                listView.RemoveFromHierarchy();
+            }
+            loadingLabel?.RemoveFromHierarchy();
+            if (clearButton != null)
+            {
+                clearButton.clicked -= ClearFilters;
             }
             if (root != null)
             {
