@@ -18,7 +18,7 @@ namespace BridaDor.Demo
         public float CardHeight { get; private set; } = CARD_MIN_WIDTH * CARD_ASPECT;
         public float NameFontSize { get; private set; } = 14f;
         public float ButtonFontSize { get; private set; } = 14f;
-        public float FixedItemHeight { get; private set; } = (CARD_MIN_WIDTH * CARD_ASPECT) + 12f;
+        public float FixedItemHeight { get; private set; } = (CARD_MIN_WIDTH * CARD_ASPECT) + GAP;
 
         public void Calculate(float width, float height, SafeAreaUtility.Padding padding)
         {

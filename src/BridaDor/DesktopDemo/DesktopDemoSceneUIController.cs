@@ -470,8 +470,8 @@ namespace BridaDor.DesktopDemo
                 refs.root.style.height = layout.CardHeight;
                 // The last column gets no right margin so a full row fits the computed card
                 // widths.
-                refs.root.style.marginRight = i == layout.Columns - 1 ? 0f : 12f;
-                refs.root.style.marginBottom = 12f;
+                refs.root.style.marginRight = i == layout.Columns - 1 ? 0f : ResponsiveLayout.GAP;
+                refs.root.style.marginBottom = ResponsiveLayout.GAP;
                 refs.name.style.fontSize = layout.NameFontSize;
                 refs.playBtn.style.fontSize = layout.ButtonFontSize;
 
