@@ -69,8 +69,8 @@ namespace BridaDor.DesktopDemo
             previewPlayer = FindFirstObjectByType<DesktopAudioPreviewPlayer>();
             if (previewPlayer == null)
             {
-                var player = new GameObject("DesktopAudioPreviewPlayer");
-                previewPlayer = player.AddComponent<DesktopAudioPreviewPlayer>();
+                var go = new GameObject("DesktopAudioPreviewPlayer");
+                previewPlayer = go.AddComponent<DesktopAudioPreviewPlayer>();
             }
 
             if (FindFirstObjectByType<SafeAreaUtility>() == null)
