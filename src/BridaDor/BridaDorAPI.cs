@@ -48,9 +48,7 @@ namespace BridaDor
                 );
 
                 // Load bytes
-                byte[] bytes = await File.ReadAllBytesAsync(tempPath, ct);
-
-                return bytes;
+                return await File.ReadAllBytesAsync(tempPath, ct);
             }
             finally
             {

@@ -160,10 +160,9 @@ namespace BridaDor
         {
             isPlaying = true;
 
-            string ext = "mp3";
             // A fresh 32-hex-digit name per request, so requests never overwrite each other's
             // files. The real format is decided from the returned path.
-            var generatedPath = Path.Combine(Application.temporaryCachePath, $"{Guid.NewGuid():N}.{ext}");
+            var generatedPath = Path.Combine(Application.temporaryCachePath, $"{Guid.NewGuid():N}.mp3");
 
             var genTask = GenerateSpeechAsync(input, generatedPath, CancellationToken.None);
             while (!genTask.IsCompleted) yield return null;

@@ -345,7 +345,7 @@ namespace BridaDor.Demo
                     // Country to match it.
                     var (language, country) = SplitLocale(locale);
 
-                    var cd = new CharacterData
+                    list.Add(new CharacterData
                     {
                         VoiceId = baseName,
                         Locale = locale,
@@ -354,8 +354,7 @@ namespace BridaDor.Demo
                         Gender = gender,
                         ShortName = persona, // keep exact persona casing/accents
                         SampleText = LoadSampleTextWithFallback(locale)
-                    };
-                    list.Add(cd);
+                    });
                 }
             }
             catch

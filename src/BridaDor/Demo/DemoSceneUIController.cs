@@ -308,8 +308,7 @@ namespace BridaDor.Demo
 
             card.Add(footer);
 
-            var refs = new CardRefs { root = card, avatar = avatar, name = nameLabel, playBtn = play, genBtn = gen };
-            return refs;
+            return new CardRefs { root = card, avatar = avatar, name = nameLabel, playBtn = play, genBtn = gen };
         }
         
         private void BindRowItem(VisualElement element, int index)

@@ -14,7 +14,7 @@ namespace BridaDor.DesktopDemo
         /// <summary>Loads the character catalog, optionally filtered by language.</summary>
         public static async Task<List<DemoSceneManager.CharacterData>> LoadCharactersAsync(string languageFilter = null)
         {
-            List<DemoSceneManager.CharacterData> cd = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 // A null catalog becomes an empty list, so callers always get a list, possibly
                 // empty.
@@ -27,7 +27,6 @@ namespace BridaDor.DesktopDemo
                 }
                 return list;
             });
-            return cd;
         }
 
         /// <summary>
