@@ -55,7 +55,7 @@ namespace BridaDor.Tests
             Assert.Equal(new[] { "Eloria", "Rowan", "Margaux" }, Names());
             Assert.Equal(1, Rows());
             Assert.Equal(new[] { "All", "en", "fr" }, Dropdown("languageDropdown").choices);
-            Assert.Equal("rv.fr-FR.female.margaux", Cards()[2].Q<Image>().image.name);
+            Assert.True(Host.RunUntil(() => Cards()[2].Q<Image>().image.name == "rv.fr-FR.female.margaux", 5000));
 
             Dropdown("languageDropdown").value = "en";
             Assert.Equal(new[] { "Eloria", "Rowan" }, Names());
